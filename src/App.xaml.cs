@@ -68,7 +68,7 @@ public class BriletiaStarter : INotifyPropertyChanged
         di.Attributes = FileAttributes.Hidden | FileAttributes.Directory;
     }
 
-    static string mainUrl = "https://update.vendor.example";
+    static string mainUrl = Environment.GetEnvironmentVariable("BRILETIA_UPDATE_URL") ?? "https://update.vendor.example";
     static string versioninfo = "versioninfo.txt";
 
     public async Task CheckIfVersionExistsAndDownload(string version)
