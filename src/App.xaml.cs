@@ -92,11 +92,13 @@ public class BriletiaStarter : INotifyPropertyChanged
         var zipPath = System.IO.Path.Combine(_mainPath, "temp.zip");
         File.WriteAllBytes(zipPath, bytes);
         Info = "New version downloaded, extracting...";
-        var archive = ZipFile.OpenRead(zipPath);
         var destination = System.IO.Path.Combine(_mainPath, version);
-        Directory.CreateDirectory(destination);
-        archive.ExtractToDirectory(destination);
-        archive.Dispose();
+        var extracting = System.IO.Path.Combine(_mainPath, "temp");
+        if (Directory.Exists(extracting))
+            Directory.Delete(extracting, true);
+        using (var archive = ZipFile.OpenRead(zipPath))
+            archive.ExtractToDirectory(extracting);
+        Directory.Move(extracting, destination);
         File.Delete(zipPath);
         RemoveOldDirectories(version);
         Info = "New version extracted";

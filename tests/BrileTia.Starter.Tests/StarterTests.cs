@@ -42,7 +42,9 @@ public class StarterTests : IDisposable
             if (path == "versioninfo.txt")
                 body = System.Text.Encoding.UTF8.GetBytes(currentVersion);
             else if (path == "2.0.0.zip")
-                body = Zip();
+                body = Zip(1);
+            else if (path == "2.2.0.zip")
+                body = Zip(2); // the second BrileTia.exe makes the extraction fail partway
             context.Response.StatusCode = body == null ? 404 : 200;
             if (body != null)
                 await context.Response.OutputStream.WriteAsync(body);
@@ -50,12 +52,13 @@ public class StarterTests : IDisposable
         }
     }
 
-    static byte[] Zip()
+    static byte[] Zip(int copies)
     {
         using var stream = new MemoryStream();
         using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
-        using (var writer = new StreamWriter(archive.CreateEntry("BrileTia.exe").Open()))
-            writer.Write("not runnable");
+            for (var i = 0; i < copies; i++)
+                using (var writer = new StreamWriter(archive.CreateEntry("BrileTia.exe").Open()))
+                    writer.Write("not runnable");
         return stream.ToArray();
     }
 
@@ -92,6 +95,14 @@ public class StarterTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(mainPath, "1.0.0")));
         Assert.False(File.Exists(Path.Combine(mainPath, "temp.zip")));
         Assert.Contains(exe, starter.Info);
+    }
+
+    [Fact]
+    public async Task FailedExtractionLeavesNoVersionFolderToStart()
+    {
+        await Assert.ThrowsAsync<IOException>(() => Start("2.2.0"));
+
+        Assert.False(Directory.Exists(Path.Combine(mainPath, "2.2.0")));
     }
 
     [Fact]
